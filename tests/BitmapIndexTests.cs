@@ -23,7 +23,7 @@ public class BitmapIndexTests {
  string Drawing(string name,params byte[][] objects){
   string path=Path.Combine(dir,"in.zip");
   using(var z=ZipFile.Open(path,ZipArchiveMode.Create)){
-   void Put(string name,byte[] b){using(var s=z.CreateEntry(name).Open())s.Write(b);}
+   void Put(string entry,byte[] b){using(var s=z.CreateEntry(entry).Open())s.Write(b);}
    Put("content/root.dat",Chunk("RIFF",Encoding.ASCII.GetBytes("CDR9"),Cat(objects)));
    Put("content/dataFileList.dat",Encoding.UTF8.GetBytes("Bitmaps.dat\r\n"+name+"\n"));
    Put("content/data/"+name,Data);
