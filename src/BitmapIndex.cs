@@ -48,13 +48,13 @@ sealed class BitmapIndex {
  }
 
  void Object(int begin,int end){
-  byte[] og=null,layers=null;
+  byte[] idData=null,layers=null;
   for(int p=begin;p<end;){
    // Chunk bodies are padded to even length, so a 5-byte body advances 8+5+1=14 bytes.
    int s=checked((int)U(root,p+4)),body=p+8,next=checked(body+s+(s&1));
    if(next>end)throw new InvalidDataException();
    var tag=Tag(root,p);
-   if(tag=="usdn")og=Resolve(body,s);
+   if(tag=="usdn")idData=Resolve(body,s);
    if(tag=="LIST"&&Tag(root,body)=="lgob")
     for(int q=body+4;q<body+s;){
      int t=checked((int)U(root,q+4)),child=q+8,qn=checked(child+t+(t&1));
@@ -77,8 +77,8 @@ sealed class BitmapIndex {
   if(resource==0)throw new InvalidDataException();
   resources.Add(resource);
   bitmapObjects++;
-  if(og==null)return;
-  uint id=U(og,0);
+  if(idData==null)return;
+  uint id=U(idData,0);
   if(id==0||images.ContainsKey(id))throw new InvalidDataException();
   images.Add(id,resource);
  }
