@@ -67,13 +67,13 @@ sealed class BitmapIndex {
   if(layers==null||U(layers,16)!=5)return;
   uint count=U(layers,4),names=U(layers,8),classes=U(layers,12);
   if(count<1||count>256||names+(long)count*4>layers.Length||classes+(long)count*4>layers.Length)throw new InvalidDataException();
-  uint index=uint.MaxValue;
+  uint offset=uint.MaxValue;
   // Class codes are read in reverse order against names, so with count 3, name i pairs with class
   // entry 2-i; exactly one entry may have class 30.
-  for(uint i=0;i<count;i++)if(U(layers,checked((int)(classes+(count-1-i)*4)))==30){if(index!=uint.MaxValue)throw new InvalidDataException();index=U(layers,checked((int)(names+i*4)));}
-  if(index==uint.MaxValue)throw new InvalidDataException();
+  for(uint i=0;i<count;i++)if(U(layers,checked((int)(classes+(count-1-i)*4)))==30){if(offset!=uint.MaxValue)throw new InvalidDataException();offset=U(layers,checked((int)(names+i*4)));}
+  if(offset==uint.MaxValue)throw new InvalidDataException();
   // The resource id sits 48 bytes past the offset taken from the names table.
-  uint resource=U(layers,checked((int)index+48));
+  uint resource=U(layers,checked((int)offset+48));
   if(resource==0)throw new InvalidDataException();
   resources.Add(resource);
   bitmapObjects++;
